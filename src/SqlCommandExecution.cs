@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Globalization;
+using System.IO;
+using System.Text.RegularExpressions;
+
+namespace WellaNor.Tools.DsqlCmd
+{
+    /// <summary>
+    /// SqlCommandExecution
+    /// </summary>
+    internal static class SqlCommandExecution
+    {
+        /// <summary>
+        /// ExecuteSQLScript
+        /// </summary>
+        /// <param name="sqlFile">script file path</param>
+        /// <param name="sqlConn">sql connection</param>
+        /// <param name="sqlErrorMessage">sql error string to return</param>
+        /// <param name="searchReplaceTexts">search and replace texts</param>
+        /// <param name="isTerminatedBatch">terminated batch?</param>
+        /// <returns>true if success, else false</returns>
+        public static bool ExecuteSQLScript(string sqlFile,
+                                            SqlConnection sqlConn,
+                                            out string sqlErrorMessage,
+                                            List<string> searchReplaceTexts,
+                                            Boolean isTerminatedBatch)
+        {
+            //check file existence
+            if (!File.Exists(sqlFile))
+            {
+                sqlErrorMessage = string.Format(CultureInfo.InvariantCulture,
+                                                DSqlCommandResource.ErrorLocatingSqlScript,
+                                                sqlFile);
+                return false;
+            }
+
+            string searchString = string.Empty;
+            string replaceText = string.Empty;
+            bool isSetVariable = false;
+            // An empty list skips substitution, so $(name) markers are sent to the server
+            // unchanged.
+            if (searchReplaceTexts.Count != 0)
+            {
+                isSetVariable = true;
+            }
+
+            StreamReader sr;
+            string sqlText;
+
+            sqlErrorMessage = string.Empty;
+
+            //read sql script file
+            try
+            {
+                using (FileStream stream = new FileStream(sqlFile, FileMode.Open, FileAccess.Read))
+                {
+                    sr = new StreamReader(stream);
+                    sqlText = sr.ReadToEnd();
+
+                    //remove "On Error" text
+                    sqlText = Regex.Replace(sqlText,
+                                   ":On Error exit",
+                                    string.Empty,
+                                    RegexOptions.IgnoreCase);
+
+                    //var pre-processing, replace the string with specific replace text
+                    if (isSetVariable == true)
+                    {
+                        foreach (var searchReplaceText in searchReplaceTexts)
+                        {
+                            if (string.IsNullOrEmpty(searchReplaceText))
+                            {
+                                continue;
+                            }
+
+                            var text = searchReplaceText.Split('=');
+                            // Only texts with exactly one '=' are used; "a=b=c" gives an empty
+                            // pattern, and the replace below leaves the text unchanged.
+                            searchString = (text.Length == 2) ? text[0] : string.Empty;
+                            if (!string.IsNullOrEmpty(searchString))
+                            {
+                                // The name is not regex-escaped, so a name with regex characters
+                                // changes what is matched. Example: "Db=Sales" replaces every
+                                // "$(Db)" with "Sales".
+                                searchString = @"\$\(" + searchString + @"\)";
+                            }
+                            replaceText = (text.Length == 2) ? text[1] : string.Empty;
+                            sqlText = Regex.Replace(sqlText,
+                                   searchString,
+                                    replaceText);
+                        }
+                    }
+                }
+            }
+            catch (IOException e)
+            {
+                sqlErrorMessage = string.Format(CultureInfo.InvariantCulture,
+                                                DSqlCommandResource.ErrorReadingSqlScript,
+                                                e.Message);
+                    
+                return false;
+            }
+
+            //execute sql
+            try
+            {
+                // Handlers are added on every call and never removed, so with several scripts each
+                // server message is printed once per script run so far.
+                sqlConn.InfoMessage +=
+                    new SqlInfoMessageEventHandler(SqlConnInfoMessage);
+
+                //append go at the end of the sql batch
+                sqlText += "\nGO";
+                string newLine = string.Empty;
+                SqlCommand myCommand = new SqlCommand(string.Empty, sqlConn);
+                try
+                {
+                    sqlConn.Open();
+
+                    // Splitting on both '\n' and '\r' and dropping empty entries handles CRLF
+                    // files and skips blank lines.
+                    foreach (string sqlCmd in sqlText.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        // A line that is only GO, in any case, ends a batch; so does any line
+                        // containing "GO-" followed by more dashes.
+                        if (sqlCmd.ToUpperInvariant().Trim() == "GO"
+                            || Regex.Match(sqlCmd, @"GO-+", RegexOptions.IgnoreCase).Success)
+                        {
+                            // Consecutive GO lines produce no empty command.
+                            if (!string.IsNullOrEmpty(newLine))
+                            {
+                                // Each batch may run for up to 600 seconds before the client gives
+                                // up.
+                                myCommand.CommandTimeout = 600;
+                                myCommand.CommandText = newLine;
+                                try
+                                {
+                                    myCommand.ExecuteNonQuery();
+                                }
+                                catch (SqlException e)
+                                {
+                                    sqlErrorMessage = string.Format(CultureInfo.InvariantCulture,
+                                                                    DSqlCommandResource.ErrorExecutingSqlScript,
+                                                                    e.Message);
+
+                                    //check if the batch must be terminated
+                                    if (isTerminatedBatch)
+                                    {
+                                        return false;
+                                    }
+                                    else
+                                    {
+                                        // Without -b the failing batch is dropped and the next
+                                        // batch runs; the message kept is that of the last
+                                        // failure, yet the method still returns true.
+                                        newLine = string.Empty;
+                                        continue;
+                                    }
+                                }
+                                
+                                newLine = string.Empty;
+                            }
+                        }
+                        else
+                        {
+                            // Lines are rejoined with "\n", so original CRLF endings inside a
+                            // batch become LF.
+                            newLine += sqlCmd +"\n";
+                        }
+                    }
+                }
+                finally
+                {
+                    myCommand.Dispose();
+                }
+                // An early return inside the loop leaves the connection open; the next script then
+                // fails at Open.
+                sqlConn.Close();
+            }
+            catch (SqlException e)
+            {
+                sqlErrorMessage = string.Format(CultureInfo.InvariantCulture,
+                                                DSqlCommandResource.ErrorExecutingSqlScript,
+                                                e.Message);
+                return false;
+            }
+            
+            return true;
+        }
+
+        /// <summary>
+        /// SqlConnInfoMessage
+        /// </summary>
+        /// <param name="sender">sender object</param>
+        /// <param name="e">event object</param>
+        private static void SqlConnInfoMessage(object sender, SqlInfoMessageEventArgs e)
+        {
+            // Prints PRINT output and low-severity server messages as they arrive.
+            Console.WriteLine(e.Message);
+        }
+    }
+}
