@@ -130,8 +130,7 @@ namespace WellaNor.Tools.DsqlCmd
         {
             errorMessage = string.Empty;
             PropertyInfo property = null;
-            // Not cleared between options, so an option without an attached value gets the value
-            // attached to the last combined option before it.
+            // Cleared at each option, so an option without an attached value gets none.
             string optionValue = string.Empty;
 
             SqlScripts = new List<string>();
@@ -144,6 +143,7 @@ namespace WellaNor.Tools.DsqlCmd
                 {
                     // remove the option switch '-'
                     option = arg.Remove(0, 1);
+                    optionValue = string.Empty;
 
                     // get the property for the option
                     if (string.Compare(option, "Help", System.StringComparison.Ordinal) == 0)

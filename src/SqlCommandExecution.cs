@@ -106,8 +106,10 @@ namespace WellaNor.Tools.DsqlCmd
             //execute sql
             try
             {
-                // Handlers are added on every call and never removed, so with several scripts each
-                // server message is printed once per script run so far.
+                // The handler of an earlier call is removed first, so each server message is printed
+                // once however many scripts run.
+                sqlConn.InfoMessage -=
+                    new SqlInfoMessageEventHandler(SqlConnInfoMessage);
                 sqlConn.InfoMessage +=
                     new SqlInfoMessageEventHandler(SqlConnInfoMessage);
 
@@ -154,7 +156,7 @@ namespace WellaNor.Tools.DsqlCmd
                                     {
                                         // Without -b the failing batch is dropped and the next
                                         // batch runs; the message kept is that of the last
-                                        // failure, yet the method still returns true.
+                                        // failure, and the method returns false at the end.
                                         newLine = string.Empty;
                                         continue;
                                     }
@@ -187,7 +189,7 @@ namespace WellaNor.Tools.DsqlCmd
                 return false;
             }
             
-            return true;
+            return string.IsNullOrEmpty(sqlErrorMessage);
         }
 
         /// <summary>

@@ -75,5 +75,31 @@ namespace WellaNor.Tools.DsqlCmd.Tests
             Assert.Equal("Error executing the script: division by zero\n", output);
             Assert.Equal(1, exitCode);
         }
+
+        [Fact]
+        public void CombinedOptionKeepsItsValueAndEachMessagePrintsOnce()
+        {
+            string first = Script("once1.sql", Notice("'first script'"));
+            string second = Script("once2.sql", Notice("'second script'"));
+
+            var (output, exitCode) = Run("-S127.0.0.1", "-ddsqlcmd", "-b", "-i", first + ";" + second);
+
+            Assert.DoesNotContain("cannot be located", output);
+            Assert.Single(output.Split('\n'), line => line == "second script");
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void FailingBatchIsReportedAndTheRunGoesOnWithoutOptionB()
+        {
+            string failing = Script("reported.sql", "SELECT 1 / 0;\nGO\n" + Notice("'batch after the failure'"));
+            string next = Script("goeson.sql", Notice("'script after the failure'"));
+
+            var (output, exitCode) = Run("-S", "127.0.0.1", "-d", "dsqlcmd", "-i", failing, "-i", next);
+
+            Assert.Equal("batch after the failure\nError executing the script: division by zero\nscript after the failure\n"
+                + $"Script '{next}' executed successfully.\n", output);
+            Assert.Equal(0, exitCode);
+        }
     }
 }
