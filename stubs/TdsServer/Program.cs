@@ -262,19 +262,23 @@ internal sealed class Session(Stream stream)
         return (header[0], data.ToArray());
     }
 
-    // A LOGIN7 string: offset and length in characters at the given place of the fixed part.
-    private static string Field(byte[] login, int at)
+    // A LOGIN7 string's bytes: offset and length in characters at the given place of the fixed part.
+    private static byte[] FieldBytes(byte[] login, int at)
     {
         int offset = BinaryPrimitives.ReadUInt16LittleEndian(login.AsSpan(at));
         int length = BinaryPrimitives.ReadUInt16LittleEndian(login.AsSpan(at + 2));
-        return Encoding.Unicode.GetString(login, offset, length * 2);
+        return login.AsSpan(offset, length * 2).ToArray();
+    }
+
+    private static string Field(byte[] login, int at)
+    {
+        return Encoding.Unicode.GetString(FieldBytes(login, at));
     }
 
     // LOGIN7 sends each password byte with its halves swapped, then XORed with 0xA5.
     private static string DecodePassword(byte[] login, int at)
     {
-        int offset = BinaryPrimitives.ReadUInt16LittleEndian(login.AsSpan(at));
-        var bytes = login.AsSpan(offset, BinaryPrimitives.ReadUInt16LittleEndian(login.AsSpan(at + 2)) * 2).ToArray();
+        var bytes = FieldBytes(login, at);
         for (int i = 0; i < bytes.Length; i++)
         {
             int b = bytes[i] ^ 0xA5;
