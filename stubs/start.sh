@@ -22,7 +22,13 @@ local all all trust
 host all all 127.0.0.1/32 scram-sha-256
 host all all ::1/128 scram-sha-256
 HBA
-pg_ctlcluster "$version" main start >/dev/null 2>&1 || pg_ctlcluster "$version" main reload
+if pg_isready -q; then
+  pg_ctlcluster "$version" main reload
+else
+  # A lock file left by a server that was not stopped names a PID that may now be another process.
+  rm -f /var/run/postgresql/.s.PGSQL.*.lock "/var/lib/postgresql/$version/main/postmaster.pid"
+  pg_ctlcluster "$version" main start
+fi
 
 psql -q -U postgres -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE DATABASE dsqlcmd' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'dsqlcmd')\gexec
