@@ -63,9 +63,9 @@ namespace WellaNor.Tools.DsqlCmd
         /// <param name="optionValue"></param>
         private static void ProcessOption(PropertyInfo property, object commandLine, string option, string optionValue)
         {
-            // Marks that the next bare argument is this option's value, so "-d DB" and "-dDB" both
-            // assign the property.
-            optionSeen = true;
+            // Marks that the next bare argument is this string option's value, so "-d DB" and "-dDB"
+            // both assign the property; a switch takes no value.
+            optionSeen = property.PropertyType == typeof(string);
             // Bool options are switches: they are set to true and any attached value text is
             // ignored.
             if (property.PropertyType == typeof(bool))
@@ -114,6 +114,9 @@ namespace WellaNor.Tools.DsqlCmd
                         {
                             VoptionValue.Add(optionValue);
                         }
+                        break;
+                    default:
+                        optionvSeen = false;
                         break;
                 }
             }

@@ -29,8 +29,9 @@ namespace WellaNor.Tools.DsqlCmd
             if (!CommandLineParser.Parse(args, parseResult, out errorMessage))
             {
                 Console.WriteLine(errorMessage);
-                // A parse error prints the message and the help text but still returns 0.
-                return DisplayHelp();
+                // A parse error prints the message and the help text and returns 1.
+                DisplayHelp();
+                return 1;
             }
 
             if (parseResult.Help == true)

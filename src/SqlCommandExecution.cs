@@ -81,12 +81,11 @@ namespace WellaNor.Tools.DsqlCmd
                             searchString = (text.Length == 2) ? text[0] : string.Empty;
                             if (!string.IsNullOrEmpty(searchString))
                             {
-                                // The name is not regex-escaped, so a name with regex characters
-                                // changes what is matched. Example: "Db=Sales" replaces every
-                                // "$(Db)" with "Sales".
-                                searchString = @"\$\(" + searchString + @"\)";
+                                // Name and value are taken literally. Example: "Db=Sales" replaces
+                                // every "$(Db)" with "Sales".
+                                searchString = @"\$\(" + Regex.Escape(searchString) + @"\)";
                             }
-                            replaceText = (text.Length == 2) ? text[1] : string.Empty;
+                            replaceText = (text.Length == 2) ? text[1].Replace("$", "$$") : string.Empty;
                             sqlText = Regex.Replace(sqlText,
                                    searchString,
                                     replaceText);
@@ -126,9 +125,9 @@ namespace WellaNor.Tools.DsqlCmd
                     foreach (string sqlCmd in sqlText.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         // A line that is only GO, in any case, ends a batch; so does any line
-                        // containing "GO-" followed by more dashes.
+                        // starting with "GO-" followed by more dashes.
                         if (sqlCmd.ToUpperInvariant().Trim() == "GO"
-                            || Regex.Match(sqlCmd, @"GO-+", RegexOptions.IgnoreCase).Success)
+                            || Regex.Match(sqlCmd, @"^\s*GO-+", RegexOptions.IgnoreCase).Success)
                         {
                             // Consecutive GO lines produce no empty command.
                             if (!string.IsNullOrEmpty(newLine))
@@ -150,6 +149,7 @@ namespace WellaNor.Tools.DsqlCmd
                                     //check if the batch must be terminated
                                     if (isTerminatedBatch)
                                     {
+                                        sqlConn.Close();
                                         return false;
                                     }
                                     else
@@ -177,8 +177,7 @@ namespace WellaNor.Tools.DsqlCmd
                 {
                     myCommand.Dispose();
                 }
-                // An early return inside the loop leaves the connection open; the next script then
-                // fails at Open.
+                // The early return with -b closes the connection too, so a next Open succeeds.
                 sqlConn.Close();
             }
             catch (SqlException e)

@@ -15,7 +15,7 @@ namespace WellaNor.Tools.DsqlCmd.Tests
         public void TrustedLoginRunsScriptsInOrderSplitOnGo()
         {
             string first = Script("trusted1.sql", ":On Error exit\r\nDROP TABLE IF EXISTS trusted_run;\r\n"
-                + "CREATE TABLE trusted_run (id int);\r\ngo\r\nINSERT INTO trusted_run VALUES (1), (2);\r\nGO\r\n");
+                + "CREATE TABLE trusted_run (id int);\r\ngo\r\nINSERT INTO trusted_run -- go-live rows\r\nVALUES (1), (2);\r\nGO\r\n");
             string second = Script("trusted2.sql", Notice("'trusted_run rows: ' || (SELECT count(*) FROM trusted_run)"));
 
             var (output, exitCode) = Run("-S", "127.0.0.1", "-i", first + ";" + second, "-ddsqlcmd");
