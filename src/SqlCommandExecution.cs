@@ -114,7 +114,7 @@ namespace WellaNor.Tools.DsqlCmd
 
                 //append go at the end of the sql batch
                 sqlText += "\nGO";
-                string newLine = string.Empty;
+                string sqlBatch = string.Empty;
                 SqlCommand myCommand = new SqlCommand(string.Empty, sqlConn);
                 try
                 {
@@ -122,20 +122,20 @@ namespace WellaNor.Tools.DsqlCmd
 
                     // Splitting on both '\n' and '\r' and dropping empty entries handles CRLF
                     // files and skips blank lines.
-                    foreach (string sqlCmd in sqlText.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (string sqlLine in sqlText.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         // A line that is only GO, in any case, ends a batch; so does any line
                         // starting with "GO-" followed by more dashes.
-                        if (sqlCmd.ToUpperInvariant().Trim() == "GO"
-                            || Regex.Match(sqlCmd, @"^\s*GO-+", RegexOptions.IgnoreCase).Success)
+                        if (sqlLine.ToUpperInvariant().Trim() == "GO"
+                            || Regex.Match(sqlLine, @"^\s*GO-+", RegexOptions.IgnoreCase).Success)
                         {
                             // Consecutive GO lines produce no empty command.
-                            if (!string.IsNullOrEmpty(newLine))
+                            if (!string.IsNullOrEmpty(sqlBatch))
                             {
                                 // Each batch may run for up to 600 seconds before the client gives
                                 // up.
                                 myCommand.CommandTimeout = 600;
-                                myCommand.CommandText = newLine;
+                                myCommand.CommandText = sqlBatch;
                                 try
                                 {
                                     myCommand.ExecuteNonQuery();
@@ -157,19 +157,19 @@ namespace WellaNor.Tools.DsqlCmd
                                         // Without -b the failing batch is dropped and the next
                                         // batch runs; the message kept is that of the last
                                         // failure, and the method returns false at the end.
-                                        newLine = string.Empty;
+                                        sqlBatch = string.Empty;
                                         continue;
                                     }
                                 }
                                 
-                                newLine = string.Empty;
+                                sqlBatch = string.Empty;
                             }
                         }
                         else
                         {
                             // Lines are rejoined with "\n", so original CRLF endings inside a
                             // batch become LF.
-                            newLine += sqlCmd +"\n";
+                            sqlBatch += sqlLine +"\n";
                         }
                     }
                 }
