@@ -149,7 +149,6 @@ namespace WellaNor.Tools.DsqlCmd
                                     //check if the batch must be terminated
                                     if (isTerminatedBatch)
                                     {
-                                        sqlConn.Close();
                                         return false;
                                     }
                                     else
@@ -176,9 +175,10 @@ namespace WellaNor.Tools.DsqlCmd
                 finally
                 {
                     myCommand.Dispose();
+                    // Closed here, so the early return with -b closes it too and a next Open
+                    // succeeds.
+                    sqlConn.Close();
                 }
-                // The early return with -b closes the connection too, so a next Open succeeds.
-                sqlConn.Close();
             }
             catch (SqlException e)
             {
